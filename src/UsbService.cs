@@ -124,11 +124,14 @@ namespace NtMobileService
         /// </summary>
         public void RefreshUsb()
         {
-            if (m_DeviceList != null)
+            lock (n_DeviceList)
             {
-                m_DeviceList.Clear();
+                if (m_DeviceList != null)
+                {
+                    m_DeviceList.Clear();
+                }
+                n_DeviceList.Clear();
             }
-            n_DeviceList.Clear();
             if (!t_timer.Enabled)
             {
                 t_timer.Start();
@@ -178,12 +181,13 @@ namespace NtMobileService
             IntPtr devBroadcastDeviceInterfaceBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
             System.Runtime.InteropServices.Marshal.StructureToPtr(devBroadcastDeviceInterface, devBroadcastDeviceInterfaceBuffer, false);
             SetupApi.RegisterDeviceNotification(handle, devBroadcastDeviceInterfaceBuffer, 0);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
         }
 
         /// <summary>
         /// ComType is passed through to DeviceFunction.GetDevices: it is true from timer ticks and
-        /// false from a completed removal. The fetch and the comparison run on a pool thread, so
-        /// event handlers are called off the UI thread.
+        /// false from a completed removal. The fetch and the comparison run on a pool thread, one
+        /// refresh at a time, so event handlers are called off the UI thread.
         /// </summary>
         void UpdateDevice(bool ComType)
         {
@@ -191,8 +195,11 @@ namespace NtMobileService
                
             {
           
-                m_DeviceList = DeviceFunction.GetDevices("USB",0x00000006, ComType);
-                SendMsg();
+                lock (n_DeviceList)
+                {
+                    m_DeviceList = DeviceFunction.GetDevices("USB",0x00000006, ComType);
+                    SendMsg();
+                }
             }));
         }
         /// <summary>
@@ -282,7 +289,10 @@ namespace NtMobileService
         public void DeleteDevice(string usbid)
         {
 
-            n_DeviceList.RemoveAll(delegate (MainUsbDevice com) { return com.Hid == usbid; });
+            lock (n_DeviceList)
+            {
+                n_DeviceList.RemoveAll(delegate (MainUsbDevice com) { return com.Hid == usbid; });
+            }
         }
 
 

@@ -144,6 +144,25 @@ public class UsbServiceTests : IDisposable
         Assert.Single(Next(1));
     }
 
+    // A slow removal handler makes the second message's refresh overlap the first.
+    [Fact]
+    public void OverlappingRefreshesReportEachRemovalOnce()
+    {
+        Add("1-2", "046d", "c52b", null);
+        KnownThenStopped();
+        Next(1);
+        UsbService.RemoveDeviceHandler slow = (o, d) => Thread.Sleep(1000);
+        usb.RemoveDeviceEvent += slow;
+        Remove("1-1");
+        Remove("1-2");
+        SendDeviceChange(UsbService.DBT_DEVICEREMOVECOMPLETE);
+        SendDeviceChange(UsbService.DBT_DEVICEREMOVECOMPLETE);
+        usb.stop();
+        var got = Next(3, 4000);
+        usb.RemoveDeviceEvent -= slow;
+        Assert.Equal(2, got.Length);
+    }
+
     [Fact]
     public void GetDevicesListsOnlyUsbDevicesWithTheirIds()
     {
