@@ -155,7 +155,7 @@ namespace NtMobileService
         }
         /// <summary>
         /// Attaching to the form's handle routes that window's messages through WndProc;
-        /// HandleDestroyed releases it again.
+        /// HandleDestroyed releases it again, with the notification registration made for it.
         /// </summary>
         private void mParent_HandleCreated(object o, EventArgs e)
         {
@@ -163,6 +163,7 @@ namespace NtMobileService
         }
         private void mParent_HandleDestroyed(object o, EventArgs e)
         {
+            SetupApi.UnregisterDeviceNotification(h_DeviceNotification);
             ReleaseHandle();
         }
         /// <summary>
@@ -170,6 +171,7 @@ namespace NtMobileService
         /// registers the window handle for notifications of the interface class given by the GUID.
         /// dbcc_size must hold the marshalled size of the struct.
         /// </summary>
+        IntPtr h_DeviceNotification;
         public void registerUSBDeviceNotification(IntPtr handle)
         {
             SetupApi.DEV_BROADCAST_DEVICEINTERFACE devBroadcastDeviceInterface = new SetupApi.DEV_BROADCAST_DEVICEINTERFACE();
@@ -180,7 +182,7 @@ namespace NtMobileService
             devBroadcastDeviceInterface.dbcc_classguid = USB_CLASS_GUID;
             IntPtr devBroadcastDeviceInterfaceBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
             System.Runtime.InteropServices.Marshal.StructureToPtr(devBroadcastDeviceInterface, devBroadcastDeviceInterfaceBuffer, false);
-            SetupApi.RegisterDeviceNotification(handle, devBroadcastDeviceInterfaceBuffer, 0);
+            h_DeviceNotification = SetupApi.RegisterDeviceNotification(handle, devBroadcastDeviceInterfaceBuffer, 0);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
         }
 
