@@ -166,12 +166,12 @@ namespace NtMobileService
             SetupApi.UnregisterDeviceNotification(h_DeviceNotification);
             ReleaseHandle();
         }
+        IntPtr h_DeviceNotification;
         /// <summary>
         /// Builds a device-interface broadcast filter, copies it into unmanaged memory, and
         /// registers the window handle for notifications of the interface class given by the GUID.
         /// dbcc_size must hold the marshalled size of the struct.
         /// </summary>
-        IntPtr h_DeviceNotification;
         public void registerUSBDeviceNotification(IntPtr handle)
         {
             SetupApi.DEV_BROADCAST_DEVICEINTERFACE devBroadcastDeviceInterface = new SetupApi.DEV_BROADCAST_DEVICEINTERFACE();
